@@ -16,7 +16,7 @@ internal static class ObjectExtensions
     /// string that is a data URI, Base64 text or an existing path is accepted; any other stream,
     /// string or type ends in the ArgumentException below.
     /// </summary>
-    public static (string, string) GetFileInfo(this object file, string prefix = "")
+    public static (string FileName, string ContentType) GetFileInfo(this object file, string prefix = "")
     {
         switch (file)
         {

@@ -1,3 +1,4 @@
+using VelraTro.Core;
 using VelraTro.Http.Client;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
