@@ -13,7 +13,22 @@ public interface IEchoApi : IHttpDeclarative
 
     [Get("raw")]
     Task<T> Raw<T>([Query] string text);
+
+    [Delete("echo/users/{id}")]
+    Task Delete(int id);
+
+    [Get("echo/users/{userId}")]
+    Task<Echo> GetByPathName([Path("userId")] int id);
 }
+
+[BaseAddress(EchoServer.FixedAddress)]
+public interface IFixedEchoApi : IHttpDeclarative
+{
+    [Post("echo/users")]
+    Task<Echo> Create([Body] object user);
+}
+
+public record struct Point(int X, int Y);
 
 public class User
 {

@@ -168,4 +168,70 @@ public class HttpApiTests
         Assert.Null(((object?)null).ChangeType(typeof(string)));
         Assert.Throws<InvalidCastException>(() => "abc".ChangeType<int>());
     }
+
+    [Fact]
+    public async Task PlainTask_CompletesOnResponse()
+    {
+        await Api().Delete(5);
+    }
+
+    [Fact]
+    public async Task File_Path_GetsContentTypeFromItsName()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var path = Path.Combine(dir, "hello.txt");
+        await File.WriteAllTextAsync(path, "hello");
+        try
+        {
+            var file = Assert.Single((await Api().Upload(path)).Files);
+            Assert.Equal(("f", "hello.txt", "text/plain", 5L), (file.Name, file.FileName, file.ContentType, file.Length));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public async Task Path_NamedPlaceholder_IsFilled()
+    {
+        var echo = await Api().GetByPathName(5);
+        Assert.Equal(("/echo/users/5", ""), (echo.Path, echo.Query));
+    }
+
+    [Fact]
+    public async Task Results_StructFromJson_ListedTypesFromText()
+    {
+        Assert.Equal(new Point(1, 2), await Api().Raw<Point>("{\"x\":1,\"y\":2}"));
+        Assert.Equal(5, await Api().Raw<int?>("5"));
+        Assert.Equal(DayOfWeek.Friday, await Api().Raw<DayOfWeek>("Friday"));
+    }
+
+    [Fact]
+    public async Task BaseAddressAttribute_WinsOverScannedOrMissingAddress()
+    {
+        var fixedHost = new Uri(EchoServer.Fixed.BaseAddress).Authority;
+        foreach (var baseAddress in new[] { EchoServer.Shared.BaseAddress, null })
+        {
+            var echo = await EchoServer.Api<IFixedEchoApi>(baseAddress).Create(new User { Name = "Alice" });
+            Assert.Equal(fixedHost, echo.Headers["host"]);
+        }
+    }
+
+    [Fact]
+    public async Task Body_WithoutAcceptType_GoesAsJson()
+    {
+        var api = HttpDeclarativeProxyGenerator.Create<IEchoApi>(new HttpClient { BaseAddress = new Uri(EchoServer.Shared.BaseAddress) }, NullLoggerFactory.Instance);
+        var echo = await api.Create(new User { Name = "Alice" });
+        Assert.StartsWith("application/json", echo.ContentType);
+        Assert.Contains("\"name\":\"Alice\"", echo.Body);
+    }
+
+    [Fact]
+    public async Task NoBaseAddress_UsesConfiguredClient()
+    {
+        _ = EchoServer.Fixed;
+        var echo = await EchoServer.Api<IFixedEchoApi>(null).Create(new User { Name = "Alice" });
+        Assert.Equal("gzip, deflate, br", echo.Headers["accept-encoding"]);
+    }
 }

@@ -22,10 +22,8 @@ internal static class TypeExtentions
     {
         type = Nullable.GetUnderlyingType(type) ?? type;
 
-        // Every value type counts as simple, including user structs. The list adds string and
-        // byte[]; the enum check only matters for types the value-type check has not already
-        // caught.
-        return type.IsValueType || _simpleTypes.Contains(type) || type.IsEnum;
+        // Only the listed types and enums count as simple; a user struct is read as JSON.
+        return _simpleTypes.Contains(type) || type.IsEnum;
     }
 
     /// <summary>

@@ -76,9 +76,9 @@ public static class ServiceCollectionExtensions
     /// <returns><see cref="IServiceCollection"/> 对象</returns>
     private static IServiceCollection AddHttpDeclarative(this IServiceCollection services, string? baseAddress = null, string? mediaType = null)
     {
-        // With no base address a plain named client is used and none of the header, timeout or
-        // handler settings below are applied to it. Otherwise the client is named after the base
-        // address itself.
+        // With no base address the client is named "DefaultHttpClient", which HttpDeclarativeFactory
+        // creates; only the handler settings below apply to it, not the header or timeout
+        // settings. Otherwise the client is named after the base address itself.
         var clientBuilder = string.IsNullOrWhiteSpace(baseAddress)
             ? HttpClientFactoryServiceCollectionExtensions.AddHttpClient(services, "DefaultHttpClient")
             : HttpClientFactoryServiceCollectionExtensions.AddHttpClient(services, baseAddress, client =>

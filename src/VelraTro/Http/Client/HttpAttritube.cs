@@ -9,6 +9,15 @@ namespace VelraTro.Http.Client;
 public class BaseAddressAttribute : Attribute
 {
     /// <summary>
+    /// 设置默认的 <see cref="BaseClient"/> 的基础地址
+    /// </summary>
+    /// <param name="baseAddress">基础地址</param>
+    public BaseAddressAttribute(string baseAddress)
+    {
+        BaseAddress = new Uri(baseAddress);
+    }
+
+    /// <summary>
     /// 基础地址
     /// </summary>
     public Uri? BaseAddress { get; set; }

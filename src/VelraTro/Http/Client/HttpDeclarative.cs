@@ -218,10 +218,13 @@ namespace VelraTro.Http.Client
 
                     httpRequest.Content = new StringContent(xmlContent, Encoding.UTF8, _httpClient.DefaultRequestHeaders.Accept.First().MediaType);
                 }
-                else if (_httpClient.DefaultRequestHeaders.Accept.Any(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase)))
+                else
                 {
                     var strJson = System.Text.Json.JsonSerializer.Serialize(request.Body, _jsonOptions);
-                    httpRequest.Content = new StringContent(strJson, Encoding.UTF8, _httpClient.DefaultRequestHeaders.Accept.First().MediaType);
+                    var jsonMediaType = _httpClient.DefaultRequestHeaders.Accept.Any(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase))
+                        ? _httpClient.DefaultRequestHeaders.Accept.First().MediaType
+                        : MediaTypeNames.Application.Json;
+                    httpRequest.Content = new StringContent(strJson, Encoding.UTF8, jsonMediaType);
                 }
             }
 
@@ -382,7 +385,7 @@ namespace VelraTro.Http.Client
                         var fI = new FileInfo(path);
 
                         var fileContent = new StreamContent(fI.OpenRead());
-                        contentType = fI.Extension.GetExtensionFromContentType();
+                        contentType = fI.Name.GetContentTypeFromFilename();
 
                         fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
                         content.Add(fileContent, $"\"{formName}\"", $"\"{Path.GetFileName(path)}\"");

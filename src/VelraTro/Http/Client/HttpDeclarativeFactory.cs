@@ -36,7 +36,7 @@ namespace VelraTro.Http.Client
             HttpClient httpClient = null;
             if (string.IsNullOrWhiteSpace(baseAddress))
             {
-                httpClient = _httpClientFactory.CreateClient();
+                httpClient = _httpClientFactory.CreateClient("DefaultHttpClient");
             }
             else
             {

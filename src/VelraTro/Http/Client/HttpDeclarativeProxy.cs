@@ -96,9 +96,10 @@ namespace VelraTro.Http.Client
 
                 // 处理路径参数
                 var pathAttr = parameter.GetCustomAttribute<PathAttribute>();
-                if (pathAttr != null && processedPath.Contains("{" + parameter.Name + "}"))
+                var pathName = string.IsNullOrWhiteSpace(pathAttr?.Name) ? parameter.Name : pathAttr.Name;
+                if (pathAttr != null && processedPath.Contains("{" + pathName + "}"))
                 {
-                    processedPath = processedPath.Replace("{" + parameter.Name + "}", strValue);
+                    processedPath = processedPath.Replace("{" + pathName + "}", strValue);
                     pathParamProcessed = true;
                     continue;
                 }
@@ -209,7 +210,8 @@ namespace VelraTro.Http.Client
                 return returnType.GetGenericArguments()[0];
             }
 
-            return typeof(void);
+            // 无返回值的 Task：响应体按字符串读取后丢弃
+            return typeof(string);
         }
     }
 }
