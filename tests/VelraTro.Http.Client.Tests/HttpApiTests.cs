@@ -13,13 +13,14 @@ public class HttpApiTests
     [Fact]
     public async Task Get_FillsPathQueryAndHeader_AndLeavesBlankOnesOut()
     {
-        var echo = await Api().Get(5, "x", "t1");
+        var api = Api();
+        var echo = await api.Get(5, "x", "t1");
         Assert.Equal("GET", echo.Method);
         Assert.Equal("/echo/users/5", echo.Path);
         Assert.Equal("?q=x", echo.Query);
         Assert.Equal("t1", echo.Headers["x-token"]);
 
-        echo = await Api().Get(5, "", " ");
+        echo = await api.Get(5, "", " ");
         Assert.Equal("", echo.Query);
         Assert.False(echo.Headers.ContainsKey("x-token"));
     }
@@ -46,10 +47,11 @@ public class HttpApiTests
     [Fact]
     public async Task File_BytesBase64AndDataUri_ArriveAsNamedPng()
     {
+        var api = Api();
         var base64 = Convert.ToBase64String(Png);
         foreach (var content in new object[] { Png, base64, "data:image/png;base64," + base64 })
         {
-            var file = Assert.Single((await Api().Upload(content)).Files);
+            var file = Assert.Single((await api.Upload(content)).Files);
             Assert.Equal("f", file.Name);
             Assert.Matches(@"^IEchoApi_\d{17}\.png$", file.FileName);
             Assert.Equal("image/png", file.ContentType);
@@ -90,9 +92,10 @@ public class HttpApiTests
     [Fact]
     public async Task Results_AreReadAsTheDeclaredType()
     {
-        Assert.Equal(42, await Api().Raw<int>("42"));
-        Assert.Equal("abc", await Api().Raw<string>("abc"));
-        var user = await Api().Raw<User>("{\"name\":\"Alice\",\"age\":30}");
+        var api = Api();
+        Assert.Equal(42, await api.Raw<int>("42"));
+        Assert.Equal("abc", await api.Raw<string>("abc"));
+        var user = await api.Raw<User>("{\"name\":\"Alice\",\"age\":30}");
         Assert.Equal(("Alice", 30), (user.Name, user.Age));
     }
 
@@ -202,9 +205,10 @@ public class HttpApiTests
     [Fact]
     public async Task Results_StructFromJson_ListedTypesFromText()
     {
-        Assert.Equal(new Point(1, 2), await Api().Raw<Point>("{\"x\":1,\"y\":2}"));
-        Assert.Equal(5, await Api().Raw<int?>("5"));
-        Assert.Equal(DayOfWeek.Friday, await Api().Raw<DayOfWeek>("Friday"));
+        var api = Api();
+        Assert.Equal(new Point(1, 2), await api.Raw<Point>("{\"x\":1,\"y\":2}"));
+        Assert.Equal(5, await api.Raw<int?>("5"));
+        Assert.Equal(DayOfWeek.Friday, await api.Raw<DayOfWeek>("Friday"));
     }
 
     [Fact]
