@@ -76,10 +76,10 @@ internal static class ObjectExtensions
 
     private static (string, string) GetFileInfoFromdataUri(this string dataUri, string prefix = "")
     {
-        // Takes the text between the first ':' and the first ';', so "data:image/png;base64,..."
-        // gives "image/png". A URI with no ':' before the first ';' throws
-        // IndexOutOfRangeException.
-        var contentType = dataUri.Split(';')[0].Split(':')[1];
+        // Takes the text between the first ':' and the first ';' or ',', so
+        // "data:image/png;base64,..." gives "image/png". A URI with no ':' before the first ';'
+        // or ',' throws IndexOutOfRangeException.
+        var contentType = dataUri.Split(';', ',')[0].Split(':')[1];
         return (prefix + (string.IsNullOrWhiteSpace(prefix) ? string.Empty : "_") + DateTime.Now.ToString(FILE_NAME_DATE_TIME_FORMT) + contentType.GetExtensionFromContentType(), contentType);
     }
 

@@ -45,6 +45,15 @@ public class HttpApiTests
     }
 
     [Fact]
+    public async Task Post_DictionaryBody_FollowsMediaType()
+    {
+        var body = new Dictionary<string, string> { ["name"] = "Alice" };
+
+        Assert.Contains("\"name\":\"Alice\"", (await Api().Create(body)).Body);
+        Assert.Equal("Alice", (await Api("application/x-www-form-urlencoded").Create(body)).Form["name"]);
+    }
+
+    [Fact]
     public async Task File_BytesBase64AndDataUri_ArriveAsNamedPng()
     {
         var api = Api();
@@ -137,18 +146,22 @@ public class HttpApiTests
     }
 
     [Fact]
-    public async Task InsideRequest_ForwardsIncomingHeadersButOrigin()
+    public async Task InsideRequest_ForwardsIncomingHeadersButOriginAndCredentials()
     {
         using var client = new HttpClient();
         using var request = new HttpRequestMessage(HttpMethod.Get, EchoServer.Shared.BaseAddress + "forward");
         request.Headers.Add("X-Trace", "abc");
         request.Headers.Add("Origin", "http://caller.test");
+        request.Headers.Add("Authorization", "Bearer secret");
+        request.Headers.Add("Cookie", "session=secret");
 
         var echo = System.Text.Json.JsonSerializer.Deserialize<Echo>(await (await client.SendAsync(request)).Content.ReadAsStringAsync(), System.Text.Json.JsonSerializerOptions.Web)!;
 
         Assert.Equal("/echo/users/5", echo.Path);
         Assert.Equal("abc", echo.Headers["x-trace"]);
         Assert.False(echo.Headers.ContainsKey("origin"));
+        Assert.False(echo.Headers.ContainsKey("authorization"));
+        Assert.False(echo.Headers.ContainsKey("cookie"));
     }
 
     [Fact]

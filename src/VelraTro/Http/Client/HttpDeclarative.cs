@@ -59,7 +59,7 @@ namespace VelraTro.Http.Client
                 throw new ArgumentException("请求必须是 DynamicHttpRequest<TResponse> 类型");
             }
 
-            var httpRequest = CreateHttpRequestMessage<TResponse>(dynamicRequest);
+            using var httpRequest = CreateHttpRequestMessage<TResponse>(dynamicRequest);
 
             TResponse response = default;
             bool isSuccessStatusCode = false;
@@ -87,7 +87,7 @@ namespace VelraTro.Http.Client
                 strLog.AppendFormat("┣ {0}", ex.StackTrace); strLog.AppendLine();
 
                 isSuccessStatusCode = false;
-                throw ex;
+                throw;
             }
             finally
             {
@@ -216,13 +216,13 @@ namespace VelraTro.Http.Client
                         xmlContent = stringWriter.ToString();
                     }
 
-                    httpRequest.Content = new StringContent(xmlContent, Encoding.UTF8, _httpClient.DefaultRequestHeaders.Accept.First().MediaType);
+                    httpRequest.Content = new StringContent(xmlContent, Encoding.UTF8, _httpClient.DefaultRequestHeaders.Accept.First(x => x.MediaType.Contains("/xml", StringComparison.OrdinalIgnoreCase)).MediaType);
                 }
                 else
                 {
                     var strJson = System.Text.Json.JsonSerializer.Serialize(request.Body, _jsonOptions);
                     var jsonMediaType = _httpClient.DefaultRequestHeaders.Accept.Any(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase))
-                        ? _httpClient.DefaultRequestHeaders.Accept.First().MediaType
+                        ? _httpClient.DefaultRequestHeaders.Accept.First(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase)).MediaType
                         : MediaTypeNames.Application.Json;
                     httpRequest.Content = new StringContent(strJson, Encoding.UTF8, jsonMediaType);
                 }
@@ -235,6 +235,7 @@ namespace VelraTro.Http.Client
         {
             var formName = key;
             var prop = type.GetProperty(key);
+            if (prop is null) return formName;
 
             //1：优先取 System.Text.Json 特性
             var jsonPropertyNameAttribute = prop.GetCustomAttribute<JsonPropertyNameAttribute>(true);
@@ -278,7 +279,7 @@ namespace VelraTro.Http.Client
                 bodyType = body?.GetType();
             if (bodyType == null) return result;
 
-            result = bodyType.GetProperties().Any(p => IsFileData(body, p));
+            result = bodyType.GetProperties().Any(p => p.GetIndexParameters().Length == 0 && IsFileData(body, p));
 
             return result;
         }
@@ -404,6 +405,6 @@ namespace VelraTro.Http.Client
             }
         }
 
-        private static readonly string[] IgnoreHeaderNames = new string[] { "host", "origin" };
+        private static readonly string[] IgnoreHeaderNames = new string[] { "host", "origin", "authorization", "cookie" };
     }
 }
