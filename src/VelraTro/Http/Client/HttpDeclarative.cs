@@ -221,9 +221,8 @@ namespace VelraTro.Http.Client
                 else
                 {
                     var strJson = System.Text.Json.JsonSerializer.Serialize(request.Body, _jsonOptions);
-                    var jsonMediaType = _httpClient.DefaultRequestHeaders.Accept.Any(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase))
-                        ? _httpClient.DefaultRequestHeaders.Accept.First(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase)).MediaType
-                        : MediaTypeNames.Application.Json;
+                    var jsonMediaType = _httpClient.DefaultRequestHeaders.Accept.FirstOrDefault(x => x.MediaType.Contains("/json", StringComparison.OrdinalIgnoreCase))?.MediaType
+                        ?? MediaTypeNames.Application.Json;
                     httpRequest.Content = new StringContent(strJson, Encoding.UTF8, jsonMediaType);
                 }
             }
