@@ -6,7 +6,7 @@ namespace System.Reflection;
 /// <summary>
 /// 类型扩展类
 /// </summary>
-internal static class TypeExtentions
+internal static class TypeExtensions
 {
     /// <summary>
     /// 简单类型集合
@@ -29,7 +29,7 @@ internal static class TypeExtentions
     /// <summary>
     /// 静态构造函数
     /// </summary>
-    static TypeExtentions()
+    static TypeExtensions()
     {
         // Must equal the number of assignments below; SetCount fills the list with nulls, and any
         // slot left unset would stay null.
