@@ -9,7 +9,7 @@ namespace System;
 /// </summary>
 internal static class ObjectExtensions
 {
-    private const string FILE_NAME_DATE_TIME_FORMT = "yyyyMMddHHmmssfff";
+    private const string FILE_NAME_DATE_TIME_FORMAT = "yyyyMMddHHmmssfff";
 
     /// <summary>
     /// Works out an upload's file name and content type. Only a FileStream, a byte array, or a
@@ -38,7 +38,7 @@ internal static class ObjectExtensions
                 // decoded as plain Base64.
                 if (str.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
                 {
-                    return str.GetFileInfoFromdataUri(prefix);
+                    return str.GetFileInfoFromDataUri(prefix);
                 }
                 else if (str.IsBase64ByString())
                 {
@@ -71,16 +71,16 @@ internal static class ObjectExtensions
     {
         var contentType = bytes.GetContentTypeFromBytes();
         // A blank prefix adds no underscore, so the name starts with the timestamp.
-        return (prefix + (string.IsNullOrWhiteSpace(prefix) ? string.Empty : "_") + DateTime.Now.ToString(FILE_NAME_DATE_TIME_FORMT) + contentType.GetExtensionFromContentType(), contentType);
+        return (prefix + (string.IsNullOrWhiteSpace(prefix) ? string.Empty : "_") + DateTime.Now.ToString(FILE_NAME_DATE_TIME_FORMAT) + contentType.GetExtensionFromContentType(), contentType);
     }
 
-    private static (string, string) GetFileInfoFromdataUri(this string dataUri, string prefix = "")
+    private static (string, string) GetFileInfoFromDataUri(this string dataUri, string prefix = "")
     {
         // Takes the text between the first ':' and the first ';' or ',', so
         // "data:image/png;base64,..." gives "image/png". A URI with no ':' before the first ';'
         // or ',' throws IndexOutOfRangeException.
         var contentType = dataUri.Split(';', ',')[0].Split(':')[1];
-        return (prefix + (string.IsNullOrWhiteSpace(prefix) ? string.Empty : "_") + DateTime.Now.ToString(FILE_NAME_DATE_TIME_FORMT) + contentType.GetExtensionFromContentType(), contentType);
+        return (prefix + (string.IsNullOrWhiteSpace(prefix) ? string.Empty : "_") + DateTime.Now.ToString(FILE_NAME_DATE_TIME_FORMAT) + contentType.GetExtensionFromContentType(), contentType);
     }
 
     /// <summary>

@@ -31,13 +31,13 @@ public static class ServiceCollectionExtensions
         // registered.
         services.AddHttpDeclarative(baseAddress, mediaType);
         // 此处不能直接使用构造函数注入，不支持构造函数注入
-        var httpClientFactory = services.BuildServiceProvider().GetRequiredService<HttpDeclarativeFactory>();
+        var httpDeclarativeFactory = services.BuildServiceProvider().GetRequiredService<HttpDeclarativeFactory>();
 
         foreach (var type in assembly.ExportedTypes.Where(type => type.IsInterface && typeof(IHttpDeclarative).IsAssignableFrom(type)))
         {
             // TryAdd keeps any registration already made for the interface. The proxy is created
             // once, on first resolve, with this call's base address.
-            services.TryAddSingleton(type, provider => httpClientFactory.Create(type, baseAddress));
+            services.TryAddSingleton(type, provider => httpDeclarativeFactory.Create(type, baseAddress));
         }
 
         return services;

@@ -201,10 +201,10 @@ namespace VelraTro.Http.Client
                 else if (_httpClient.DefaultRequestHeaders.Accept.Any(x => x.MediaType.Contains(MediaTypeNames.Application.FormUrlEncoded, StringComparison.OrdinalIgnoreCase) ||
                                                                                 x.MediaType.Contains(MediaTypeNames.Multipart.FormData, StringComparison.OrdinalIgnoreCase)))
                 {
-                    var fromPostData = new RouteValueDictionary(request.Body)
+                    var formPostData = new RouteValueDictionary(request.Body)
                         .ToDictionary(x => GetFormName(bodyType, x.Key), x => x.Value?.ToString());
 
-                    httpRequest.Content = new FormUrlEncodedContent(fromPostData);
+                    httpRequest.Content = new FormUrlEncodedContent(formPostData);
                 }
                 else if (_httpClient.DefaultRequestHeaders.Accept.Any(x => x.MediaType.Contains("/xml", StringComparison.OrdinalIgnoreCase)))
                 {
@@ -382,10 +382,10 @@ namespace VelraTro.Http.Client
                     var path = str;
                     if (File.Exists(path))
                     {
-                        var fI = new FileInfo(path);
+                        var fileInfo = new FileInfo(path);
 
-                        var fileContent = new StreamContent(fI.OpenRead());
-                        contentType = fI.Name.GetContentTypeFromFilename();
+                        var fileContent = new StreamContent(fileInfo.OpenRead());
+                        contentType = fileInfo.Name.GetContentTypeFromFilename();
 
                         fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
                         content.Add(fileContent, $"\"{formName}\"", $"\"{Path.GetFileName(path)}\"");
