@@ -153,8 +153,7 @@ namespace VelraTro.Http.Client
                 {
                     if (fileParam != null && fileParam.Content != null)
                     {
-                        var name = fileParam.Name;
-                        AddContent(multipartFormDataContent, fileParam.Content, name, request.FilePrefix);
+                        AddContent(multipartFormDataContent, fileParam.Content, fileParam.Name, request.FilePrefix);
                     }
                 }
 
@@ -232,9 +231,8 @@ namespace VelraTro.Http.Client
 
         private string GetFormName(Type type, string key)
         {
-            var formName = key;
             var prop = type.GetProperty(key);
-            if (prop is null) return formName;
+            if (prop is null) return key;
 
             //1：优先取 System.Text.Json 特性
             var jsonPropertyNameAttribute = prop.GetCustomAttribute<JsonPropertyNameAttribute>(true);
@@ -265,7 +263,7 @@ namespace VelraTro.Http.Client
             }
 
             //5：返回原始Key，不做任何处理
-            return formName;
+            return key;
         }
 
         // 检查请求体是否包含文件属性
@@ -379,16 +377,15 @@ namespace VelraTro.Http.Client
                 }
                 else
                 {
-                    var path = str;
-                    if (File.Exists(path))
+                    if (File.Exists(str))
                     {
-                        var fileInfo = new FileInfo(path);
+                        var fileInfo = new FileInfo(str);
 
                         var fileContent = new StreamContent(fileInfo.OpenRead());
                         contentType = fileInfo.Name.GetContentTypeFromFilename();
 
                         fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
-                        content.Add(fileContent, $"\"{formName}\"", $"\"{Path.GetFileName(path)}\"");
+                        content.Add(fileContent, $"\"{formName}\"", $"\"{Path.GetFileName(str)}\"");
                         return;
                     }
                     else
