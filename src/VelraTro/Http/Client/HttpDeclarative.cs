@@ -334,7 +334,7 @@ namespace VelraTro.Http.Client
             {
                 // 将IFormFile转换为StreamContent
                 var streamContent = new StreamContent(formFile.OpenReadStream());
-                streamContent.Headers.ContentType = new MediaTypeHeaderValue(formFile.ContentType ?? "application/octet-stream");
+                streamContent.Headers.ContentType = new MediaTypeHeaderValue(formFile.ContentType ?? MediaTypeNames.Application.Octet);
                 content.Add(streamContent, $"\"{formFile.Name}\"", $"\"{formFile.FileName}\"");
             }
             else if (value is IFormFileCollection formFiles)
@@ -342,7 +342,7 @@ namespace VelraTro.Http.Client
                 foreach (var file in formFiles)
                 {
                     var fileContent = new StreamContent(file.OpenReadStream());
-                    fileContent.Headers.ContentType = new MediaTypeHeaderValue(file.ContentType ?? "application/octet-stream");
+                    fileContent.Headers.ContentType = new MediaTypeHeaderValue(file.ContentType ?? MediaTypeNames.Application.Octet);
                     content.Add(fileContent, $"\"{file.Name}\"", $"\"{file.FileName}\"");
                 }
             }
@@ -353,7 +353,7 @@ namespace VelraTro.Http.Client
                 var (fileName, _) = stream.GetFileInfo(filePrefix);
                 contentType = fileName.GetContentTypeFromFilename();
 
-                sContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
+                sContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? MediaTypeNames.Application.Octet);
                 content.Add(sContent, $"\"{formName}\"", $"\"{fileName}\"");
             }
             else if (value is byte[] bytes)
@@ -361,7 +361,7 @@ namespace VelraTro.Http.Client
                 var bContent = new StreamContent(new MemoryStream(bytes));
 
                 contentType = bytes.GetContentTypeFromBytes();
-                bContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
+                bContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? MediaTypeNames.Application.Octet);
                 content.Add(bContent, $"\"{formName}\"", $"\"{bytes.GetFileInfo(filePrefix).FileName}\"");
             }
             else if (value is string str)
@@ -372,7 +372,7 @@ namespace VelraTro.Http.Client
                     var base64Content = new StreamContent(new MemoryStream(bytesFromBase64));
 
                     contentType = bytesFromBase64.GetContentTypeFromBytes();
-                    base64Content.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
+                    base64Content.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? MediaTypeNames.Application.Octet);
                     content.Add(base64Content, $"\"{formName}\"", $"\"{bytesFromBase64.GetFileInfo(filePrefix).FileName}\"");
                 }
                 else
@@ -384,7 +384,7 @@ namespace VelraTro.Http.Client
                         var fileContent = new StreamContent(fileInfo.OpenRead());
                         contentType = fileInfo.Name.GetContentTypeFromFilename();
 
-                        fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? "application/octet-stream");
+                        fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType ?? MediaTypeNames.Application.Octet);
                         content.Add(fileContent, $"\"{formName}\"", $"\"{Path.GetFileName(str)}\"");
                         return;
                     }
